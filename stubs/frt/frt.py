@@ -193,23 +193,20 @@ class Card:
         if op == (0x00, 0x10):                     # write at the position, within the card's size
             if f[2] == "r":
                 return ok(0)
-            chunk = par[:-2]
-            room = max(0, len(data) - f[1]) + max(0, self.size - self.used())
-            chunk = chunk[:room]
-            data[f[1]:f[1] + len(chunk)] = chunk
-            f[1] += len(chunk)
-            self.mirror(f[0])
-            return ok(len(chunk))
+            n = max(0, min(len(par) - 2, len(data) + self.size - self.used() - f[1]))
+            if n:
+                data.extend(bytes(max(0, f[1] - len(data))))
+                data[f[1]:f[1] + n] = par[:n]
+                f[1] += n
+                self.mirror(f[0])
+            return ok(n)
         if op == (0x00, 0x0e):                     # size
             return ok(1) + struct.pack(">I", len(data))
         if op == (0xfe, 0x41):                     # rewind
             f[1] = 0
             return ok(1)
-        if op == (0xfe, 0x4f):                     # seek
-            pos = struct.unpack(">I", par[2:6])[0]
-            if pos > len(data):
-                return ok(0)
-            f[1] = pos
+        if op == (0xfe, 0x4f):                     # seek, also past the end
+            f[1] = struct.unpack(">I", par[2:6])[0]
             return ok(1)
         if op == (0xfe, 0x51):                     # close
             del self.handles[h]
