@@ -728,7 +728,7 @@ namespace BioUpdate
                             // Only the last path component of the first extracted folder is kept;
                             // its characters at offset 5 and 6 give the package version, compared
                             // with the version on the card.
-                            subdirectories[0] = subdirectories[0].Split(new string[] { "\\" }, StringSplitOptions.None)[subdirectories[0].Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];;
+                            subdirectories[0] = Path.GetFileName(subdirectories[0]);
                              Program.Logger("Net AF File: " + subdirectories[0]);
 
                             Int32.TryParse(subdirectories[0].Substring(5, 2), out n0);
@@ -1818,7 +1818,7 @@ namespace BioUpdate
             string[] filesToUpdtrFormat = System.IO.Directory.GetFiles(System.IO.Directory.GetDirectories(Path.GetTempPath() + "extract")[0]);
             for (int i = 0; i < filesToUpdtrFormat.Length; i++)
             {
-                filesToUpdtrFormat[i] = filesToUpdtrFormat[i].Split(new string[] { "\\" }, StringSplitOptions.None)[filesToUpdtrFormat[i].Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];
+                filesToUpdtrFormat[i] = Path.GetFileName(filesToUpdtrFormat[i]);
             }
             String updtr = "UPDTR.DAT";
             byte[] sendCom = GetCommand(new byte[] { 0x00, 0x0a }, updtr, new byte[] { 00, 0x61 });
