@@ -57,7 +57,7 @@ namespace BioUpdate
         /// Develop and productivo modes ask for the login only while this is true.
         /// </summary>
         public static bool conLogin = true;
-        public static readonly string ftpPath = "https://firmware-downloads.example/public/";
+        public static readonly string ftpPath = System.Configuration.ConfigurationManager.AppSettings["ftpPath"] ?? "https://firmware-downloads.example/public/";
 
         public static string firmPath = ftpPath;
 

@@ -386,6 +386,7 @@ namespace BioUpdate.Utils
 		DFU_ERR_MEMORY = -2,
 		DFU_ERR_HANDLE = -1,
 		OK = 0,
+		DFU_OK = OK,
 		CONFIG_ERROR = 1,
 		DOWNLOAD_ERROR = 2,
 		CONFIG_SUCCESS_ERROR = 3,
