@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using BioUpdate.Utils;
 
 namespace BioUpdate
 {
