@@ -8,7 +8,7 @@ namespace Get_Trazanto_Calib
 {
     class Program
     {
-        private static string incubatorsPath = "http://calibration.example/trazanto/";
+        private static string incubatorsPath = System.Configuration.ConfigurationManager.AppSettings["incubatorsPath"] ?? "http://calibration.example/trazanto/";
         private static string bionovaPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\bionova\";
         static void Main(string[] args)
         {
