@@ -1862,7 +1862,9 @@ namespace BioUpdate
 
             try
             {
+                Stopwatch atomicRoundTrip = Stopwatch.StartNew();
                 long atomicTicks = AtomicClockUtils.Get_Atomic_Time_Ticks();
+                atomicRoundTrip.Stop();
 
                 // Zero is read as "no atomic time obtained", so an error is returned before the
                 // incubator port is opened at all.
@@ -1871,12 +1873,16 @@ namespace BioUpdate
                     return AtomicErrors.GET_ATOMIC_TICKS_ERROR;
                 }
 
+                Stopwatch incubatorRoundTrip = Stopwatch.StartNew();
                 atomicTicksFromIncubator = Get_Tick_Count_Command();
+                incubatorRoundTrip.Stop();
 
                 if (string.IsNullOrEmpty(atomicTicksFromIncubator))
                 {
                     return AtomicErrors.GET_INCUBATOR_TICKS_ERROR;
                 }
+
+                AtomicClockUtils.Log_Atomic_Timestamp(atomicTicksFromIncubator, atomicTicks, incubatorRoundTrip.Elapsed, atomicRoundTrip.Elapsed);
             }
             catch (Exception)
             {

@@ -259,6 +259,8 @@ namespace BioUpdate.Utils
 			Program.Logger("El promedio de las " + atomicDifferences.Count.ToString() + " diferencias de NTP vs IncuTicks es de " + atomicDifferences.Average().ToString());
 			Program.Logger("El promedio de las " + RTCDifferences.Count.ToString() + " diferencias de NTP vs RTC es de " + RTCDifferences.Average().ToString());
 
+			result.Add((long)atomicDifferences.Average());
+			result.Add((long)RTCDifferences.Average());
 			return result;
 		}
 
