@@ -132,6 +132,7 @@ namespace BioUpdate
          * This field contains a human readable string describing the part number of the device when
          * queried in DFU mode.
          */
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 10)]
         public byte[] pcPartNumber;// [10];
 
         /// <summary>
