@@ -1859,11 +1859,14 @@ namespace BioUpdate
         {
 
             string atomicTicksFromIncubator = "";
+            long atomicTicks;
+            Stopwatch atomicRoundTrip = new Stopwatch();
+            Stopwatch incubatorRoundTrip = new Stopwatch();
 
             try
             {
-                Stopwatch atomicRoundTrip = Stopwatch.StartNew();
-                long atomicTicks = AtomicClockUtils.Get_Atomic_Time_Ticks();
+                atomicRoundTrip.Start();
+                atomicTicks = AtomicClockUtils.Get_Atomic_Time_Ticks();
                 atomicRoundTrip.Stop();
 
                 // Zero is read as "no atomic time obtained", so an error is returned before the
@@ -1873,7 +1876,7 @@ namespace BioUpdate
                     return AtomicErrors.GET_ATOMIC_TICKS_ERROR;
                 }
 
-                Stopwatch incubatorRoundTrip = Stopwatch.StartNew();
+                incubatorRoundTrip.Start();
                 atomicTicksFromIncubator = Get_Tick_Count_Command();
                 incubatorRoundTrip.Stop();
 
@@ -1881,8 +1884,6 @@ namespace BioUpdate
                 {
                     return AtomicErrors.GET_INCUBATOR_TICKS_ERROR;
                 }
-
-                AtomicClockUtils.Log_Atomic_Timestamp(atomicTicksFromIncubator, atomicTicks, incubatorRoundTrip.Elapsed, atomicRoundTrip.Elapsed);
             }
             catch (Exception)
             {
@@ -1892,6 +1893,7 @@ namespace BioUpdate
 
             // Runs outside the try above, so an exception thrown while parsing the incubator reply
             // is not turned into an AtomicErrors value and reaches the caller.
+            AtomicClockUtils.Log_Atomic_Timestamp(atomicTicksFromIncubator, atomicTicks, incubatorRoundTrip.Elapsed, atomicRoundTrip.Elapsed);
             List<long> differences = AtomicClockUtils.Process_Atomic_Clock_Differences(atomicTicksFromIncubator);
 
             if (differences.Count != 2)
