@@ -212,34 +212,38 @@ namespace BioUpdate
             botonesLCD.Visible = activo;
         }
 
+        /// <summary>
+        /// An OEM's mode: its firmware names (oemMode) and its logo.
+        /// </summary>
+        private void StartOem(Oem oem, Image logotipo)
+        {
+            oemMode = oem;
+            logo.Image = logotipo;
+        }
+
         public void StartSolletro()
         {
-            oemMode = Oem.Solletro;
-            logo.Image = Properties.Resources.Solletro_logo;
+            StartOem(Oem.Solletro, Properties.Resources.Solletro_logo);
         }
 
         public void StartAsp()
         {
-            oemMode = Oem.Asp;
-            logo.Image = Properties.Resources.Asp_logo;
+            StartOem(Oem.Asp, Properties.Resources.Asp_logo);
         }
 
         public void StartMinenia()
         {
-            oemMode = Oem.Minenia;
-            logo.Image = Properties.Resources.Minenia_logo;
+            StartOem(Oem.Minenia, Properties.Resources.Minenia_logo);
         }
 
         public void StartSolmemex()
         {
-            oemMode = Oem.Solmemex;
-            logo.Image = Properties.Resources.Solmemex_logo;
+            StartOem(Oem.Solmemex, Properties.Resources.Solmemex_logo);
         }
 
         public void StartBellebex()
         {
-            oemMode = Oem.Bellebex;
-            logo.Image = Properties.Resources.Bellebex_logo;
+            StartOem(Oem.Bellebex, Properties.Resources.Bellebex_logo);
         }
 
         #endregion
