@@ -24,9 +24,6 @@ namespace BioUpdate.Tests
         static TexasTests()
         {
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Soporte.Raiz, "stubs", "texas") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            // xunit runs a shadow copy of BioUpdate.exe: the DFU library goes beside that copy too
-            string copia = Path.Combine(Path.GetDirectoryName(typeof(TexasDFU).Assembly.Location), "libterradfu.so");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libterradfu.so"), copia, true);
         }
 
         public TexasTests()
