@@ -124,6 +124,38 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public void DevelopModeFlashesLocalFilesAndALocalEsp32FileEndsTheUpdate()
+        {
+            byte[] firmware = Firmware(7000, 5);
+            string local = Path.Combine(servidor, "local.bin");
+            string esp32 = Path.Combine(servidor, "local esp32.bin");
+            File.WriteAllBytes(local, firmware);
+            File.WriteAllBytes(esp32, ImagenEsp32("105.009"));
+            BioUpdateF.developMode = true;
+            try
+            {
+                using (Incubadora("MiniBio", "COM7"))
+                using (Incubadora("NanoBio", "COM8", "--wifi 105.001"))
+                {
+                    IncubadoraTexas miniBio = new IncubadoraTexas("MiniBio", "COM7");
+                    miniBio.setFirmFile(local);
+                    Assert.Equal(0, miniBio.UpdateFirm(Worker(), null));
+                    Assert.Equal(firmware, File.ReadAllBytes(EnEstado("COM7.flash")));
+
+                    IncubadoraTexas nanoBio = new IncubadoraTexas("NanoBio", "COM8");
+                    nanoBio.setEsp32File(esp32);
+                    Assert.Equal(0, nanoBio.UpdateFirm(Worker(), null));
+                    Assert.Equal(ImagenEsp32("105.009"), File.ReadAllBytes(EnEstado("COM8.wifi")));
+                    Assert.False(File.Exists(EnEstado("COM8.flash")));
+                }
+            }
+            finally
+            {
+                BioUpdateF.developMode = false;
+            }
+        }
+
+        [Fact]
         public void UpdateFirmOnADfuRowFlashesTheDeviceInItsBootLoader()
         {
             byte[] firmware = Firmware(5000, 3);
