@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -72,6 +73,34 @@ namespace BioUpdate.Tests
                 Assert.Equal(DialogResult.None, login.DialogResult);
                 Assert.Equal(DialogResult.Cancel, login.Controls.OfType<Button>().Single(b => b.Text == "Cancel").DialogResult);
             }
+        }
+
+        [Fact]
+        public void TexasOnlyButtonsAreNotAvailableOnAnIC1020FRRow()
+        {
+            BioUpdateF ventana = new BioUpdateF();
+            try
+            {
+                ventana.StartProductivo(true);
+                ventana.Show();
+                ventana.AddCosoRow(Program.ic1020FRName, "001A2B3C4D5E", "127.0.0.2");
+                TextBox resultado = Controles(ventana).OfType<TextBox>().Single(t => t.Multiline);
+                foreach (string boton in new[] { "Status", "IntTest", "BiTest", "PpTest", "PprodBlock", "Delete tickets", "Atomic check" })
+                {
+                    Controles(ventana).OfType<Button>().Single(b => b.Text == boton).PerformClick();
+                    Assert.Equal(boton + ": not available for IC1020FR", resultado.Text);
+                }
+            }
+            finally
+            {
+                ventana.StartProductivo(false);
+                ventana.Dispose();
+            }
+        }
+
+        private static IEnumerable<Control> Controles(Control padre)
+        {
+            return padre.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controles(c)));
         }
 
         [Fact]

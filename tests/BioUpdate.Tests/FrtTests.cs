@@ -133,8 +133,11 @@ namespace BioUpdate.Tests
         public void Calib_ReturnsTheVerification()
         {
             StartStandIn("05");
+            string r = new IncubadoraFRT(Ip, Mac).Calib("37");
 
-            Assert.Contains("Block: 37.20 C", new IncubadoraFRT(Ip, Mac).Calib("37"));
+            Assert.Contains("Block: 37.20 C", r);
+            Assert.Contains("PASS", r);
+            Assert.DoesNotContain("\0", r); // a text box ends at the first NUL
         }
 
         [Fact]

@@ -96,16 +96,16 @@ namespace BioUpdate
             Campo(botonesProductivo, "Temp", tempBox);
             Boton(botonesProductivo, "Calib", (s, e) => Trabajo("Calib", (inc, w, a) => inc.Calib(tempBox.Text)));
             Boton(botonesProductivo, "LED calib", (s, e) => Trabajo("LED calib", (inc, w, a) => inc.LedCalib()));
-            Boton(botonesProductivo, "Status", (s, e) => Trabajo("Status", (inc, w, a) => inc.GetStatus()));
-            Boton(botonesProductivo, "IntTest", (s, e) => Trabajo("IntTest", (inc, w, a) => inc.IntTest()));
-            Boton(botonesProductivo, "BiTest", (s, e) => Trabajo("BiTest", (inc, w, a) => inc.BiTest()));
-            Boton(botonesProductivo, "PpTest", (s, e) => Trabajo("PpTest", (inc, w, a) => inc.PpTest()));
-            Boton(botonesProductivo, "PprodBlock", (s, e) => Trabajo("PprodBlock", (inc, w, a) => inc.PprodBlock()));
-            Boton(botonesProductivo, "Delete tickets", (s, e) => Trabajo("Delete tickets", (inc, w, a) => inc.DeleteTickets()));
+            Boton(botonesProductivo, "Status", (s, e) => Trabajo("Status", (inc, w, a) => inc.GetStatus(), true));
+            Boton(botonesProductivo, "IntTest", (s, e) => Trabajo("IntTest", (inc, w, a) => inc.IntTest(), true));
+            Boton(botonesProductivo, "BiTest", (s, e) => Trabajo("BiTest", (inc, w, a) => inc.BiTest(), true));
+            Boton(botonesProductivo, "PpTest", (s, e) => Trabajo("PpTest", (inc, w, a) => inc.PpTest(), true));
+            Boton(botonesProductivo, "PprodBlock", (s, e) => Trabajo("PprodBlock", (inc, w, a) => inc.PprodBlock(), true));
+            Boton(botonesProductivo, "Delete tickets", (s, e) => Trabajo("Delete tickets", (inc, w, a) => inc.DeleteTickets(), true));
             Boton(botonesProductivo, "Print tickets", (s, e) => Trabajo("Print tickets", (inc, w, a) => ((IncubadoraTexas)inc).PrintTicketsCommand(), true));
             Boton(botonesProductivo, "Get OEM", (s, e) => Trabajo("Get OEM", (inc, w, a) => ((IncubadoraTexas)inc).GetOEM(), true));
             Boton(botonesProductivo, "Firmware version", (s, e) => Trabajo("Firmware version", (inc, w, a) => ((IncubadoraFRT)inc).GetFirmVersion(((IncubadoraFRT)inc).RemoteIP), false, true));
-            Boton(botonesProductivo, "Atomic check", (s, e) => Trabajo("Atomic check", (inc, w, a) => inc.Do_Atomic_Check()));
+            Boton(botonesProductivo, "Atomic check", (s, e) => Trabajo("Atomic check", (inc, w, a) => inc.Do_Atomic_Check(), true));
 
             Boton(botonesDevelop, "Firmware file...", (s, e) => firmFile = ElegirArchivo(firmFile));
             Boton(botonesDevelop, "ESP32 file...", (s, e) => esp32File = ElegirArchivo(esp32File));

@@ -2104,8 +2104,7 @@ namespace BioUpdate
                         } while (demoradorO.AddMilliseconds(1000) > System.DateTime.Now);
                         if (soquete.Available > 0)
                         {
-                            soquete.Receive(bytesReceived);
-                            resp += Encoding.UTF8.GetString(bytesReceived);
+                            resp += Encoding.UTF8.GetString(bytesReceived, 0, soquete.Receive(bytesReceived));
                             // counter adds the running total each time, so it exceeds the number
                             // of bytes received after the second packet; it is only logged.
                             counter += resp.Length;
