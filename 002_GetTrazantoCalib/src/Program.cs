@@ -8,7 +8,7 @@ namespace Get_Trazanto_Calib
 {
     class Program
     {
-        private static string incubatorsPath = System.Configuration.ConfigurationManager.AppSettings["incubatorsPath"] ?? "http://calibration.example/trazanto/";
+        private static string incubatorsPath = System.Configuration.ConfigurationManager.AppSettings["incubatorsPath"] ?? "https://calibration.example/trazanto/";
         private static string bionovaPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\bionova\";
         static void Main(string[] args)
         {
@@ -16,8 +16,9 @@ namespace Get_Trazanto_Calib
             {
                 string fileName = serialTrazanto + "_calibration_file.txt";
                 try {
-                    WebClient wc = new WebClient();
-                    wc.DownloadFile(incubatorsPath + fileName, bionovaPath + fileName + "temp");
+                    using (WebClient wc = new WebClient()) {
+                        wc.DownloadFile(incubatorsPath + fileName, bionovaPath + fileName + "temp");
+                    }
 
                     if (File.Exists(bionovaPath + fileName)) {
                         File.Delete(bionovaPath + fileName);
