@@ -169,6 +169,21 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public void UpdateFirmOnADfu1RowFlashesTheSecondDeviceInItsBootLoader()
+        {
+            byte[] firmware = Firmware(5000, 4);
+            Soporte.Paquete(servidor, "firmwarebio.dat", "MINIBIO_2.11.bin", firmware);
+            using (Incubadora("MiniBio", "COM7", "--dfu"))
+            using (Incubadora("MiniBio", "COM9", "--dfu"))
+            {
+                Assert.Equal(0, new IncubadoraTexas("MiniBio", "DFU1").UpdateFirm(Worker(), null));
+                Assert.Equal(firmware, File.ReadAllBytes(EnEstado("COM9.flash")));
+                Assert.False(File.Exists(EnEstado("COM7.flash")));
+                Assert.True(File.Exists(EnEstado("COM7.dfu")));
+            }
+        }
+
+        [Fact]
         public void UpdateFirmWithTheFirmwareMissingOnTheServerEndsWith2()
         {
             using (Incubadora("MiniBio", "COM9", "--dfu"))

@@ -319,7 +319,7 @@ namespace BioUpdate
             // The text must be a valid GUID string; otherwise the Guid constructor throws before
             // the native call.
             Guid eGuid = new Guid(dfu_guid);
-            return LMDFUDeviceOpenCustomized(0, ref psDevInfo, ref phHandle, dfu_vid, dfu_pid, ref eGuid);
+            return LMDFUDeviceOpenCustomized(iDeviceIndex, ref psDevInfo, ref phHandle, dfu_vid, dfu_pid, ref eGuid);
         }
         public int __LMDFUDeviceClose(IntPtr hHandle, bool bReset)
         {
