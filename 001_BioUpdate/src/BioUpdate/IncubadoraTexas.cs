@@ -237,8 +237,9 @@ namespace BioUpdate
                         worker.ReportProgress(40);
                         if (dfuReadResult != GlobalError.DFU_OK)
                         {
-                            // After a failed erase the device is not closed, so the handle stays
-                            // open.
+                            // A failed erase, download or verify closes the device without reset,
+                            // so it stays in its boot loader for the next attempt.
+                            this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                             return 50; //No pudo limpiar la flash
                         }
 
@@ -264,10 +265,12 @@ namespace BioUpdate
                         }
                         else if (dfuReadResult == GlobalError.DFU_ERR_DNLOAD_FAIL)
                         {
+                            this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                             return 51; //No se pudo descargar
                         }
                         else if (dfuReadResult == GlobalError.DFU_ERR_VERIFY_FAIL)
                         {
+                            this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                             return 53; //No se pudo verificar la descarga
                         }
                     }
@@ -278,6 +281,7 @@ namespace BioUpdate
                 }
 
                 //ERROR
+                this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                 return 100; //DownloadFirmBin Error
 
             }
