@@ -265,18 +265,23 @@ namespace BioUpdate
             GlobalError status;
             this.g_ulAddress = psDFU.ulAppStartAddr;
             System.IO.FileStream fs = new System.IO.FileStream(nombre, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
+            try
+            {
+                System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
 
-            uint ulImageLen = (uint)new System.IO.FileInfo(nombre).Length;
-            Byte[] arrayNames = br.ReadBytes((int)ulImageLen);
-            this.g_ulLength = (uint)ulImageLen;
-            // The native result is cast straight to GlobalError, so the DFU_ERR_* members must
-            // hold the library's numeric codes.
-            status = (GlobalError)LMDFUDownloadBin(hHandle, arrayNames, this.g_ulLength, this.g_ulAddress, false, 0);
-
-            //Liberar el archivo de memoria
-            fs.Dispose();
-            fs.Close();
+                uint ulImageLen = (uint)new System.IO.FileInfo(nombre).Length;
+                Byte[] arrayNames = br.ReadBytes((int)ulImageLen);
+                this.g_ulLength = (uint)ulImageLen;
+                // The native result is cast straight to GlobalError, so the DFU_ERR_* members must
+                // hold the library's numeric codes.
+                status = (GlobalError)LMDFUDownloadBin(hHandle, arrayNames, this.g_ulLength, this.g_ulAddress, false, 0);
+            }
+            finally
+            {
+                //Liberar el archivo de memoria
+                fs.Dispose();
+                fs.Close();
+            }
             // Only the two verify codes keep a distinct meaning; any other non-OK code is reported
             // as a write error.
             if (status == GlobalError.DFU_ERR_VERIFY_FAIL)
