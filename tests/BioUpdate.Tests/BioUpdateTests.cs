@@ -52,6 +52,12 @@ namespace BioUpdate.Tests
                 connect.Invoke(null, new object[] { "localhost", "Refresh" });
                 Assert.Equal(new[] { "MiniBio", "LCD-0042" }, ventana.getAllRows().Select(r => r.Cells[0].Value.ToString()));
 
+                // una respuesta de más de 256 bytes: todas las filas, ninguna cortada
+                string[] puertos = new[] { "COM7", "127.0.0.3" }.Concat(Enumerable.Range(10, 18).Select(i => "COM" + i)).ToArray();
+                File.WriteAllText(lista, "ICminiBIO\tS1\tCOM7\nIC1020FRLCD\tX\t127.0.0.3\n" + string.Concat(puertos.Skip(2).Select(p => "ICminiPRO\tS" + p + "\t" + p + "\n")));
+                connect.Invoke(null, new object[] { "localhost", "Refresh" });
+                Assert.Equal(puertos, ventana.getAllRows().Select(r => r.Cells[2].Value.ToString()));
+
                 File.WriteAllText(lista, "");
                 connect.Invoke(null, new object[] { "localhost", "Refresh" });
                 Assert.Equal(0, ventana.CountRows());

@@ -337,10 +337,15 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                     NetworkStream networkStream = socketForServer.GetStream();
                     networkStream.Write(sendBytes, 0, sendBytes.Length);
                     sendBytes = new Byte[256];
-                    // One Read of at most 256 bytes; the reply is parsed from whatever that Read
-                    // returned.
+                    // Read until the reply is "NONE" or ends in '\n' with nothing more waiting, or the
+                    // finder closes: a long reply comes in several Reads.
                     int numBytesRead = networkStream.Read(sendBytes, 0, sendBytes.Length);
                     textBoxDebug = Encoding.ASCII.GetString(sendBytes, 0, numBytesRead);
+                    while (numBytesRead > 0 && textBoxDebug != "NONE" && (!textBoxDebug.EndsWith("\n") || networkStream.DataAvailable))
+                    {
+                        numBytesRead = networkStream.Read(sendBytes, 0, sendBytes.Length);
+                        textBoxDebug += Encoding.ASCII.GetString(sendBytes, 0, numBytesRead);
+                    }
                     // "NONE" means no devices, so the table is cleared.
                     if (textBoxDebug != "NONE")
                     {
