@@ -40,6 +40,31 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public void GetAtomicTimeTicksAsksAServerWhoseNameGivesIPv6()
+        {
+            // un nombre que resuelve primero a ::1, donde chronyd también escucha
+            string hosts = File.ReadAllText("/etc/hosts");
+            File.WriteAllText("/etc/hosts", hosts + "\n::1 ntp6.bioupdate.test\n");
+            AtomicClockUtils.NTPAlternatives = new[] { "ntp6.bioupdate.test" };
+            try
+            {
+                using (Soporte.Iniciar("chronyd", "-d -x -f \"" + Path.Combine(Soporte.Raiz, "stubs", "ntp", "chrony.conf") + "\""))
+                {
+                    long ticks = 0;
+                    for (int i = 0; i < 50 && (ticks = AtomicClockUtils.Get_Atomic_Time_Ticks()) == 0; i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    Assert.InRange(ticks, DateTime.Now.AddMinutes(-1).Ticks, DateTime.Now.AddMinutes(1).Ticks);
+                }
+            }
+            finally
+            {
+                File.WriteAllText("/etc/hosts", hosts);
+            }
+        }
+
+        [Fact]
         public void DoAtomicCheckComparesTheIncubatorWithNtp()
         {
             string log = Log("MINIBIO_L001-0077");

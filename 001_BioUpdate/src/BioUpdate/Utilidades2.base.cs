@@ -301,7 +301,7 @@ namespace BioUpdate.Utils
 
 			ulong intPart, fractPart;
 
-			using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+			using (var socket = new Socket(ipEndPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
 			{
 				socket.Connect(ipEndPoint);
 				// Receive throws a SocketException after 3 s without a reply.
