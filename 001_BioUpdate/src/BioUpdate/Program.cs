@@ -328,10 +328,11 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
             string textBoxDebug = "";
             if (!Program.updating)
             {
+                TcpClient socketForServer = null;
                 try
                 {
                     int port = 13013;
-                    TcpClient socketForServer = new TcpClient(serverIP, port);
+                    socketForServer = new TcpClient(serverIP, port);
                     Byte[] sendBytes = new Byte[256];
                     sendBytes = Encoding.ASCII.GetBytes(message);
                     NetworkStream networkStream = socketForServer.GetStream();
@@ -460,7 +461,6 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                     }
                     else { Program.nuevoBio.ClearTable(); }
                     networkStream.Close();
-                    socketForServer.Close();
                 }
                 catch (ArgumentNullException ex)
                 {
@@ -478,6 +478,10 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                     Program.Logger(textBoxDebug);
                     textBoxDebug = "Algún error de algo: " + ex.Message;
                     Program.Logger(textBoxDebug);
+                }
+                finally
+                {
+                    socketForServer?.Close();
                 }
             }
         }
