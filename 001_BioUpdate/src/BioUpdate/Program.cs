@@ -435,11 +435,11 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                             if (subSplit[0] == "ICPhoton")   subSplit[0] = photonName;
                             if (subSplit[0] == "ICHyper")    subSplit[0] = hyperName;
                             if (subSplit[2].Contains("DFU")) { subSplit[2] += extraIndex.ToString(); extraIndex++; }
-                            subSplit[0] = subSplit[0].Replace(ic1020FRLCDName, ic1020FRLCDName);
+                            subSplit[0] = subSplit[0].Replace(ic1020FRLCDName, BioUpdateF.oemMode == Enums.Oem.Solletro ? solletroLCDName : BioUpdateF.oemMode == Enums.Oem.Asp ? aspLCDName : ic1020FRLCDName);
                             if (BioUpdateF.oemMode == Enums.Oem.Solletro && subSplit[2].Contains("0.0.0")) subSplit[0] = solletroLCDName; //No lotes/series.
                             else if (BioUpdateF.oemMode == Enums.Oem.Asp && subSplit[2].Contains("0.0.0")) subSplit[0] = aspLCDName; //No lotes/series ASP.
                             if (getloteserieErrors < 5 && !subSplit[2].Contains("0.0.0") &&  (subSplit[0].Contains(ic1020FRLCDName) ||
-                                        (subSplit[0].Contains(solletroLCDName) || subSplit[0].Contains(aspLCDName)))) //ip is subSplit[2] for lcd and mktech
+                                        ((subSplit[0].Contains(solletroLCDName) || subSplit[0].Contains(aspLCDName)) && (BioUpdateF.productivoMode || BioUpdateF.developMode)))) //ip is subSplit[2] for lcd and mktech
                             {
                                 subSplit[0] = Program.getLoteSerieLCD(subSplit[2]);
                                 if (subSplit[0] == "")//Error al buscar lote_serie. Prueba después
