@@ -285,21 +285,21 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
         File.Delete(Path.GetTempPath() + str);
 
         string majorMinorStr = AppVersion.ExtractMayorMinorVersion(input);
-        double majorMinorFromOnline;
-        // Parsed with the invariant culture so a comma-decimal locale does not change the result.
+        Version majorMinorFromOnline;
+        // Parsed as versions (major.minor, each a whole number), so no locale changes the result.
         // Unparseable text becomes 0.0, so a bad online value never reports an update.
-        if (!double.TryParse(majorMinorStr, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out majorMinorFromOnline))
+        if (!Version.TryParse(majorMinorStr, out majorMinorFromOnline))
         {
-            majorMinorFromOnline = 0.0;
+            majorMinorFromOnline = new Version(0, 0);
         }
-        double majorMinorLocal;
-        if (!double.TryParse(AppVersion.MayorMinor, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out majorMinorLocal))
+        Version majorMinorLocal;
+        if (!Version.TryParse(AppVersion.MayorMinor, out majorMinorLocal))
         {
-            majorMinorLocal = 0.0;
+            majorMinorLocal = new Version(0, 0);
         }
 
-        // Compared as decimal numbers: online "2.6" against local "2.50" is 2.6 > 2.5, so an
-        // update is reported.
+        // Compared as versions: online "2.6" against local "2.50" is 6 < 50, so no update is
+        // reported; online "2.10" against local "2.9" is an update.
         if (majorMinorFromOnline > majorMinorLocal)
         {
             string upgradableVersion = majorMinorStr;
