@@ -36,7 +36,7 @@ namespace BioUpdate
         public bool IsConnectedToInternet(string hostAddress = "www.google.com")
         {
             bool returnValue = false;
-            var ping = new System.Net.NetworkInformation.Ping();
+            using var ping = new System.Net.NetworkInformation.Ping();
             try
             {
                 // Waits up to 3000 ms. Any exception, such as an unresolvable host, falls through
