@@ -285,21 +285,21 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
         File.Delete(Path.GetTempPath() + str);
 
         string majorMinorStr = AppVersion.ExtractMayorMinorVersion(input);
-        double majorMinorFromOnline;
-        // Parsed with the invariant culture so a comma-decimal locale does not change the result.
+        Version majorMinorFromOnline;
+        // Parsed as versions (major.minor, each a whole number), so no locale changes the result.
         // Unparseable text becomes 0.0, so a bad online value never reports an update.
-        if (!double.TryParse(majorMinorStr, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out majorMinorFromOnline))
+        if (!Version.TryParse(majorMinorStr, out majorMinorFromOnline))
         {
-            majorMinorFromOnline = 0.0;
+            majorMinorFromOnline = new Version(0, 0);
         }
-        double majorMinorLocal;
-        if (!double.TryParse(AppVersion.MayorMinor, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out majorMinorLocal))
+        Version majorMinorLocal;
+        if (!Version.TryParse(AppVersion.MayorMinor, out majorMinorLocal))
         {
-            majorMinorLocal = 0.0;
+            majorMinorLocal = new Version(0, 0);
         }
 
-        // Compared as decimal numbers: online "2.6" against local "2.50" is 2.6 > 2.5, so an
-        // update is reported.
+        // Compared as versions: online "2.6" against local "2.50" is 6 < 50, so no update is
+        // reported; online "2.10" against local "2.9" is an update.
         if (majorMinorFromOnline > majorMinorLocal)
         {
             string upgradableVersion = majorMinorStr;
@@ -328,19 +328,25 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
             string textBoxDebug = "";
             if (!Program.updating)
             {
+                TcpClient socketForServer = null;
                 try
                 {
                     int port = 13013;
-                    TcpClient socketForServer = new TcpClient(serverIP, port);
+                    socketForServer = new TcpClient(serverIP, port);
                     Byte[] sendBytes = new Byte[256];
                     sendBytes = Encoding.ASCII.GetBytes(message);
                     NetworkStream networkStream = socketForServer.GetStream();
                     networkStream.Write(sendBytes, 0, sendBytes.Length);
                     sendBytes = new Byte[256];
-                    // One Read of at most 256 bytes; the reply is parsed from whatever that Read
-                    // returned.
+                    // Read until the reply is "NONE" or ends in '\n' with nothing more waiting, or the
+                    // finder closes: a long reply comes in several Reads.
                     int numBytesRead = networkStream.Read(sendBytes, 0, sendBytes.Length);
                     textBoxDebug = Encoding.ASCII.GetString(sendBytes, 0, numBytesRead);
+                    while (numBytesRead > 0 && textBoxDebug != "NONE" && (!textBoxDebug.EndsWith("\n") || networkStream.DataAvailable))
+                    {
+                        numBytesRead = networkStream.Read(sendBytes, 0, sendBytes.Length);
+                        textBoxDebug += Encoding.ASCII.GetString(sendBytes, 0, numBytesRead);
+                    }
                     // "NONE" means no devices, so the table is cleared.
                     if (textBoxDebug != "NONE")
                     {
@@ -429,11 +435,11 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                             if (subSplit[0] == "ICPhoton")   subSplit[0] = photonName;
                             if (subSplit[0] == "ICHyper")    subSplit[0] = hyperName;
                             if (subSplit[2].Contains("DFU")) { subSplit[2] += extraIndex.ToString(); extraIndex++; }
-                            subSplit[0] = subSplit[0].Replace(ic1020FRLCDName, ic1020FRLCDName);
+                            subSplit[0] = subSplit[0].Replace(ic1020FRLCDName, BioUpdateF.oemMode == Enums.Oem.Solletro ? solletroLCDName : BioUpdateF.oemMode == Enums.Oem.Asp ? aspLCDName : ic1020FRLCDName);
                             if (BioUpdateF.oemMode == Enums.Oem.Solletro && subSplit[2].Contains("0.0.0")) subSplit[0] = solletroLCDName; //No lotes/series.
                             else if (BioUpdateF.oemMode == Enums.Oem.Asp && subSplit[2].Contains("0.0.0")) subSplit[0] = aspLCDName; //No lotes/series ASP.
                             if (getloteserieErrors < 5 && !subSplit[2].Contains("0.0.0") &&  (subSplit[0].Contains(ic1020FRLCDName) ||
-                                        (subSplit[0].Contains(solletroLCDName) || subSplit[0].Contains(aspLCDName)))) //ip is subSplit[2] for lcd and mktech
+                                        ((subSplit[0].Contains(solletroLCDName) || subSplit[0].Contains(aspLCDName)) && (BioUpdateF.productivoMode || BioUpdateF.developMode)))) //ip is subSplit[2] for lcd and mktech
                             {
                                 subSplit[0] = Program.getLoteSerieLCD(subSplit[2]);
                                 if (subSplit[0] == "")//Error al buscar lote_serie. Prueba después
@@ -455,7 +461,6 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                     }
                     else { Program.nuevoBio.ClearTable(); }
                     networkStream.Close();
-                    socketForServer.Close();
                 }
                 catch (ArgumentNullException ex)
                 {
@@ -473,6 +478,10 @@ public static System.ValueTuple<bool, string> CheckVersion(string netFilename = 
                     Program.Logger(textBoxDebug);
                     textBoxDebug = "Algún error de algo: " + ex.Message;
                     Program.Logger(textBoxDebug);
+                }
+                finally
+                {
+                    socketForServer?.Close();
                 }
             }
         }
