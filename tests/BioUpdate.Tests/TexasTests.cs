@@ -184,6 +184,16 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public void UpdateFirmWithAFirmwareLargerThanTheFlashEndsWith51()
+        {
+            Soporte.Paquete(servidor, "firmwarebio.dat", "MINIBIO_2.12.bin", Firmware(300000, 6));
+            using (Incubadora("MiniBio", "COM9", "--dfu"))
+            {
+                Assert.Equal(51, new IncubadoraTexas("MiniBio", "DFU0").UpdateFirm(Worker(), null));
+            }
+        }
+
+        [Fact]
         public void UpdateFirmWithTheFirmwareMissingOnTheServerEndsWith2()
         {
             using (Incubadora("MiniBio", "COM9", "--dfu"))

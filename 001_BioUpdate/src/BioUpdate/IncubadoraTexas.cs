@@ -263,12 +263,12 @@ namespace BioUpdate
                                 return 99; //No pudo Cerrar puerto
                             }
                         }
-                        else if (dfuReadResult == GlobalError.DFU_ERR_DNLOAD_FAIL)
+                        else if (dfuReadResult == GlobalError.FLASH_MEMORY_WRITE_ERROR)
                         {
                             this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                             return 51; //No se pudo descargar
                         }
-                        else if (dfuReadResult == GlobalError.DFU_ERR_VERIFY_FAIL)
+                        else if (dfuReadResult == GlobalError.FLASH_MEMORY_VERIFICATION_FAIL)
                         {
                             this.TexasDFU.__LMDFUDeviceClose(this.TexasDFU.lmdfuHandle, false);
                             return 53; //No se pudo verificar la descarga
