@@ -10,7 +10,7 @@
 """
 usage: frt.py [--ip 127.0.0.2] [--mac 001A2B3C4D5E] [--fw 2.50] [--screen 05]
               [--server 127.0.0.1] [--udp-bind 0.0.0.0] [--card-dir DIR] [--card-size BYTES]
-              [--fw-out FILE] [--temp-offset 0.2]
+              [--fw-out FILE] [--temp-offset 0.2] [--split-next N] [--max-handles N]
 """
 import argparse
 import fnmatch
@@ -48,12 +48,14 @@ def parse_mac(text):
 class Card:
     """The display's SD card: FAT-like names (case-insensitive), open handles with positions."""
 
-    def __init__(self, screen, folder, size):
+    def __init__(self, screen, folder, size, split_next=0, max_handles=0):
         self.files = {}          # NAME upper -> [shown name, bytearray]
         self.handles = {}        # handle -> [key, position, mode]
         self.next_handle = 1
         self.mounted = False
         self.size = size
+        self.split_next = split_next   # a find-next reply sends the name after N characters apart
+        self.max_handles = max_handles # open handles the driver has room for (0: no limit)
         self.folder = folder
         self.found = []
         self.lock = threading.Lock()
@@ -147,6 +149,9 @@ class Card:
             return ok(0)
         if op == (0x00, 0x01):                     # count by pattern
             return ok(len(self.match(text)))
+        if op == (0x00, 0x25) and self.split_next and self.found:   # find next, in two packets
+            name = self.found.pop(0).encode("latin-1")
+            return [ok(len(name)) + name[:self.split_next], name[self.split_next:]]
         if op == (0x00, 0x24):                     # find first by pattern
             self.found = self.match(text)
             op = (0x00, 0x25)
@@ -171,6 +176,8 @@ class Card:
             key, mode = text.upper(), chr(par[0])
             if mode == "r" and key not in self.files or mode not in "rwa":
                 return ok(0)
+            if self.max_handles and len(self.handles) >= self.max_handles:
+                return ok(0)                       # no room for another handle
             if mode == "w" or key not in self.files:
                 self.files[key] = [text, bytearray()]
                 self.mirror(key)
@@ -230,7 +237,7 @@ class Incubator:
         self.pwm = None
         self.booting = False
         self.lock = threading.Lock()
-        self.card = Card(a.screen, a.card_dir, a.card_size)
+        self.card = Card(a.screen, a.card_dir, a.card_size, a.split_next, a.max_handles)
 
     # ---- port 23 -------------------------------------------------------------------------------
     def command(self, line, session):
@@ -343,6 +350,10 @@ class Incubator:
                     if reply is None:
                         break
                     del buf[:used]
+                    if isinstance(reply, list):    # the rest of a split reply follows later
+                        conn.sendall(reply[0])
+                        time.sleep(0.5)
+                        reply = reply[1]
                     conn.sendall(reply)
         except OSError as e:
             log("port 26: " + str(e))
@@ -486,6 +497,8 @@ def main():
     p.add_argument("--card-size", type=int, default=64 * 1024 * 1024, help="card capacity in bytes")
     p.add_argument("--fw-out", help="file the received firmware is written to")
     p.add_argument("--temp-offset", type=float, default=0.2, help="block error that verif reports")
+    p.add_argument("--split-next", type=int, default=0, help="find-next replies split after N name characters")
+    p.add_argument("--max-handles", type=int, default=0, help="open file handles the card allows (0: any)")
     a = p.parse_args()
     for addr in (a.ip, a.server):
         if not loopback(addr):

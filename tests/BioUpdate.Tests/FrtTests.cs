@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using BioUpdate.Utils;
 using Ionic.Zip;
 using Xunit;
@@ -67,13 +68,15 @@ namespace BioUpdate.Tests
             Assert.Equal((int)GlobalError.BOOTLOADER_STARTING_ERROR, frt.UpdateFirm(Worker(), null));
         }
 
-        [Fact]
-        public void UpdateScreen_NewerPackage_UploadsEveryFile()
+        [Theory]
+        [InlineData("")]
+        [InlineData(" --max-handles 5")] // a card driver with room for five open files
+        public void UpdateScreen_NewerPackage_UploadsEveryFile(string extra)
         {
             Dictionary<string, byte[]> files = ServeScreen();
-            StartStandIn("05");
+            StartStandIn("05", extra);
 
-            Assert.Equal(0, new IncubadoraFRT(Ip, Mac).UpdateScreen(Ip, Worker()));
+            Assert.Equal(0, Within3Minutes(() => new IncubadoraFRT(Ip, Mac).UpdateScreen(Ip, Worker())));
             AssertCardHolds(files);
         }
 
@@ -99,6 +102,28 @@ namespace BioUpdate.Tests
             frt.wipeOutSD = true;
 
             Assert.Equal(0, frt.UpdateScreen(Ip, Worker()));
+            AssertCardHolds(files);
+        }
+
+        [Fact]
+        public void UpdateScreen_ListOverOneByteOfNames_UploadsEveryFile()
+        {
+            Dictionary<string, byte[]> files = ServeScreen(20); // 272 characters of names in UPDTR.DAT
+            StartStandIn("05");
+
+            Assert.Equal(0, Within3Minutes(() => new IncubadoraFRT(Ip, Mac).UpdateScreen(Ip, Worker())));
+            AssertCardHolds(files);
+        }
+
+        [Fact]
+        public void UpdateScreen_EmptyListLeftBehind_WipesTheCardThroughSplitNames()
+        {
+            Dictionary<string, byte[]> files = ServeScreen();
+            File.WriteAllText(Path.Combine(Card, "UPDTR.DAT"), ""); // an update stopped after creating it
+            File.WriteAllText(Path.Combine(Card, "ZOLD.BMP"), "old");
+            StartStandIn("05", " --split-next 4");
+
+            Assert.Equal(0, new IncubadoraFRT(Ip, Mac).UpdateScreen(Ip, Worker()));
             AssertCardHolds(files);
         }
 
@@ -158,6 +183,13 @@ namespace BioUpdate.Tests
             Assert.Equal("2.50", new IncubadoraFRT(Ip, Mac).GetFirmVersion(Ip).Trim());
         }
 
+        private static int Within3Minutes(Func<int> job)
+        {
+            Task<int> t = Task.Run(job);
+            Assert.True(t.Wait(TimeSpan.FromMinutes(3)), "the job does not end");
+            return t.Result;
+        }
+
         private static BackgroundWorker Worker()
         {
             return new BackgroundWorker { WorkerReportsProgress = true };
@@ -181,14 +213,18 @@ namespace BioUpdate.Tests
 
         /// <summary>
         /// The screen package: a zip holding the folder FRTSC07 (version 07 at offset 5) with three
-        /// files, itself the one entry of the encrypted package.
+        /// files and as many small images as asked, itself the one entry of the encrypted package.
         /// </summary>
-        private Dictionary<string, byte[]> ServeScreen()
+        private Dictionary<string, byte[]> ServeScreen(int images = 0)
         {
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]>
             {
                 { "FRTSC07.AF", Bytes(1100, 2) }, { "FRTSC07.GCI", Bytes(520, 3) }, { "FRTSC07.DAT", Bytes(90, 4) }
             };
+            for (int i = 0; i < images; i++)
+            {
+                files.Add("IMAGE" + i.ToString("D3") + ".BMP", Bytes(40, 10 + i));
+            }
             using (MemoryStream ms = new MemoryStream())
             {
                 using (ZipFile inner = new ZipFile())

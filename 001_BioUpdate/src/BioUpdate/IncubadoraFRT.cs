@@ -887,8 +887,10 @@ namespace BioUpdate
                                             nombre = nombre.Trim('\0');
                                             if (nombre.Length != returnData[2])
                                             {
+                                                int faltan = returnData[2] - nombre.Length;
                                                 Program.Logger(nombre);
-                                                nombre = nombre + Encoding.UTF8.GetString(returnData).Trim('\0');
+                                                soquete.Receive(returnData);
+                                                nombre = nombre + Encoding.UTF8.GetString(returnData).Trim('\0').Substring(0, faltan);
                                                 Program.Logger(nombre);
 
                                             }
@@ -988,9 +990,9 @@ namespace BioUpdate
                                     returnData = TryToSend(txBuffer, soquete);
                                     String[] nombres;
                                     String name;
-                                    // Each pass reopens UPDTR.DAT and reads from its start;
-                                    // blanked names read as NULs, so the first remaining name is
-                                    // the next file to upload.
+                                    // Each pass reopens UPDTR.DAT, reads from its start and closes
+                                    // it; blanked names read as NULs, so the first remaining name
+                                    // is the next file to upload.
                                     while (true)
                                     {
                                         txBuffer = GetCommand(new byte[] { 0x00, 0x0a }, "UPDTR.DAT", new byte[] { 00, 0x72 });
@@ -1021,6 +1023,8 @@ namespace BioUpdate
                                             }
 
                                         }
+                                        txBuffer = GetCommand(new byte[] { 0xfe, 0x51 }, "", fileHandle);
+                                        returnData = TryToSend(txBuffer, soquete);
 
                                         // Reaching "#" means every listed file has been uploaded;
                                         // UPDTR.DAT is deleted so the next run does not resume.
@@ -1090,9 +1094,8 @@ namespace BioUpdate
                                             }
                                             fileHandle = new byte[] { returnData[1], returnData[2] };
                                             // Seeks the list to the name just uploaded; the offset
-                                            // fits in one byte, so more than 255 characters of
-                                            // blanked names would wrap.
-                                            byte[] seek0 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, (byte)recRespLenght };
+                                            // goes big-endian in four bytes after the handle.
+                                            byte[] seek0 = new byte[] { 0x00, 0x00, (byte)(recRespLenght >> 24), (byte)(recRespLenght >> 16), (byte)(recRespLenght >> 8), (byte)recRespLenght };
                                             Buffer.BlockCopy(fileHandle, 0, seek0, 0, fileHandle.Length);
                                             txBuffer = GetCommand(new byte[] { 0xfe, 0x4f },"",seek0);
                                             returnData = TryToSend(txBuffer, soquete);
