@@ -318,12 +318,12 @@ namespace BioUpdate
 
                     byte[] bytesReceived = new byte[255];
                     DateTime demoradorO = System.DateTime.Now;
-                    // Two seconds are allowed for the prompt after the first Enter; the receive
-                    // before this timeout is set can block indefinitely.
+                    // Two seconds are allowed for the prompt after the first Enter; only what
+                    // has arrived by then is read.
                     do
                     {
                     } while (demoradorO.AddMilliseconds(2000) > System.DateTime.Now);
-                    soquete.Receive(bytesReceived);
+                    if (soquete.Available > 0) soquete.Receive(bytesReceived);
 
 
                     soquete.ReceiveTimeout = 5000;
@@ -352,7 +352,7 @@ namespace BioUpdate
                                 soquete.Send(buffer);
                                 resp = "";
 
-                                soquete.Receive(bytesReceived);
+                                if (soquete.Available > 0) soquete.Receive(bytesReceived);
 
                                 count++;
                                 demoradorO = System.DateTime.Now;
@@ -571,6 +571,7 @@ namespace BioUpdate
                     Thread.Sleep(100);
 
                     soquete.Connect(new IPEndPoint(IPAddress.Parse(IP), 26));
+                    soquete.ReceiveTimeout = 500 * 10;
 
                     worker.ReportProgress(15);
 
@@ -1102,6 +1103,7 @@ namespace BioUpdate
                                             while (returnData[2] != 1 || returnData[0] != 6)
                                             {
                                                 Program.Logger("Respuesta de seek de Updtr: [0]=" + returnData[0] + " [1]=" + returnData[1] + " [2]=" + returnData[2]);
+                                                if (++contadorErrores > 30) return 75;
                                                 returnData = TryToSend(txBuffer, soquete);
                                             }
                                             byte[] relleno = new byte[name.Length];
@@ -1371,12 +1373,12 @@ namespace BioUpdate
                                             sendFlag = GetCommand(new byte[] { 0xfe, 0x4f }, "", seek0);
                                         }
                                         returnData = TryToSend(sendFlag, soquete);
-                                        // The seek is repeated until acknowledged, with no limit,
-                                        // so a device that never confirms keeps this method here
-                                        // until an exception ends it.
+                                        // The seek is repeated until acknowledged, each try
+                                        // counted as an error; past 30 errors the upload fails.
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1435,6 +1437,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1529,6 +1532,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1573,6 +1577,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         // The logged offset is the start of the block being
@@ -1648,6 +1653,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         Program.Logger("DEBUG WRITE: FilePos: " + (fStream.Position - 512) + " Hexvalue: " + correct);
@@ -1689,6 +1695,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         byte[] data = new byte[sendData.Length + fh2.Length];
