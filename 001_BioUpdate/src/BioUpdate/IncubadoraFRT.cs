@@ -318,12 +318,12 @@ namespace BioUpdate
 
                     byte[] bytesReceived = new byte[255];
                     DateTime demoradorO = System.DateTime.Now;
-                    // Two seconds are allowed for the prompt after the first Enter; the receive
-                    // before this timeout is set can block indefinitely.
+                    // Two seconds are allowed for the prompt after the first Enter; only what
+                    // has arrived by then is read.
                     do
                     {
                     } while (demoradorO.AddMilliseconds(2000) > System.DateTime.Now);
-                    soquete.Receive(bytesReceived);
+                    if (soquete.Available > 0) soquete.Receive(bytesReceived);
 
 
                     soquete.ReceiveTimeout = 5000;
@@ -352,7 +352,7 @@ namespace BioUpdate
                                 soquete.Send(buffer);
                                 resp = "";
 
-                                soquete.Receive(bytesReceived);
+                                if (soquete.Available > 0) soquete.Receive(bytesReceived);
 
                                 count++;
                                 demoradorO = System.DateTime.Now;
@@ -571,6 +571,7 @@ namespace BioUpdate
                     Thread.Sleep(100);
 
                     soquete.Connect(new IPEndPoint(IPAddress.Parse(IP), 26));
+                    soquete.ReceiveTimeout = 500 * 10;
 
                     worker.ReportProgress(15);
 
@@ -887,8 +888,10 @@ namespace BioUpdate
                                             nombre = nombre.Trim('\0');
                                             if (nombre.Length != returnData[2])
                                             {
+                                                int faltan = returnData[2] - nombre.Length;
                                                 Program.Logger(nombre);
-                                                nombre = nombre + Encoding.UTF8.GetString(returnData).Trim('\0');
+                                                soquete.Receive(returnData);
+                                                nombre = nombre + Encoding.UTF8.GetString(returnData).Trim('\0').Substring(0, faltan);
                                                 Program.Logger(nombre);
 
                                             }
@@ -988,9 +991,9 @@ namespace BioUpdate
                                     returnData = TryToSend(txBuffer, soquete);
                                     String[] nombres;
                                     String name;
-                                    // Each pass reopens UPDTR.DAT and reads from its start;
-                                    // blanked names read as NULs, so the first remaining name is
-                                    // the next file to upload.
+                                    // Each pass reopens UPDTR.DAT, reads from its start and closes
+                                    // it; blanked names read as NULs, so the first remaining name
+                                    // is the next file to upload.
                                     while (true)
                                     {
                                         txBuffer = GetCommand(new byte[] { 0x00, 0x0a }, "UPDTR.DAT", new byte[] { 00, 0x72 });
@@ -1021,6 +1024,8 @@ namespace BioUpdate
                                             }
 
                                         }
+                                        txBuffer = GetCommand(new byte[] { 0xfe, 0x51 }, "", fileHandle);
+                                        returnData = TryToSend(txBuffer, soquete);
 
                                         // Reaching "#" means every listed file has been uploaded;
                                         // UPDTR.DAT is deleted so the next run does not resume.
@@ -1090,15 +1095,15 @@ namespace BioUpdate
                                             }
                                             fileHandle = new byte[] { returnData[1], returnData[2] };
                                             // Seeks the list to the name just uploaded; the offset
-                                            // fits in one byte, so more than 255 characters of
-                                            // blanked names would wrap.
-                                            byte[] seek0 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, (byte)recRespLenght };
+                                            // goes big-endian in four bytes after the handle.
+                                            byte[] seek0 = new byte[] { 0x00, 0x00, (byte)(recRespLenght >> 24), (byte)(recRespLenght >> 16), (byte)(recRespLenght >> 8), (byte)recRespLenght };
                                             Buffer.BlockCopy(fileHandle, 0, seek0, 0, fileHandle.Length);
                                             txBuffer = GetCommand(new byte[] { 0xfe, 0x4f },"",seek0);
                                             returnData = TryToSend(txBuffer, soquete);
                                             while (returnData[2] != 1 || returnData[0] != 6)
                                             {
                                                 Program.Logger("Respuesta de seek de Updtr: [0]=" + returnData[0] + " [1]=" + returnData[1] + " [2]=" + returnData[2]);
+                                                if (++contadorErrores > 30) return 75;
                                                 returnData = TryToSend(txBuffer, soquete);
                                             }
                                             byte[] relleno = new byte[name.Length];
@@ -1368,12 +1373,12 @@ namespace BioUpdate
                                             sendFlag = GetCommand(new byte[] { 0xfe, 0x4f }, "", seek0);
                                         }
                                         returnData = TryToSend(sendFlag, soquete);
-                                        // The seek is repeated until acknowledged, with no limit,
-                                        // so a device that never confirms keeps this method here
-                                        // until an exception ends it.
+                                        // The seek is repeated until acknowledged, each try
+                                        // counted as an error; past 30 errors the upload fails.
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1432,6 +1437,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1526,6 +1532,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                     }
@@ -1570,6 +1577,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         // The logged offset is the start of the block being
@@ -1645,6 +1653,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         Program.Logger("DEBUG WRITE: FilePos: " + (fStream.Position - 512) + " Hexvalue: " + correct);
@@ -1686,6 +1695,7 @@ namespace BioUpdate
                                         while (returnData[2] != 1 || returnData[0] != 6)
                                         {
                                             Program.Logger("Error del seek: [0]=" + returnData[0] + " [2]=" + returnData[2]);
+                                            if (++contadorErrores > 30) return false;
                                             returnData = TryToSend(sendFlag, soquete);
                                         }
                                         byte[] data = new byte[sendData.Length + fh2.Length];
