@@ -108,7 +108,7 @@ namespace BioUpdate.Tests
         [Fact]
         public void UpdateScreen_ListOverOneByteOfNames_UploadsEveryFile()
         {
-            Dictionary<string, byte[]> files = ServeScreen(20); // 272 characters of names in UPDTR.DAT
+            Dictionary<string, byte[]> files = ServeScreen(42); // 536 characters of names in UPDTR.DAT: over one byte and one 512-byte read
             StartStandIn("05");
 
             Assert.Equal(0, Within3Minutes(() => new IncubadoraFRT(Ip, Mac).UpdateScreen(Ip, Worker())));

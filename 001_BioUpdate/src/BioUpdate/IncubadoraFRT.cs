@@ -1003,13 +1003,17 @@ namespace BioUpdate
                                         returnData = TryToSend(txBuffer, soquete);
                                         recResp = Encoding.UTF8.GetString(returnData).Substring(3);
 
-                                        // An empty read is retried until text appears. A zero
+                                        // An empty read is retried until text appears, each
+                                        // read going on 512 bytes further (desde). A zero
                                         // handle means the open did not succeed, so the file is
-                                        // reopened first.
+                                        // reopened first and read from its start.
+                                        int desde = 0;
                                         while (recResp.TrimEnd('\0') == "")
                                         {
+                                            desde += 512;
                                             if (fileHandle[0].ToString() == "0" && fileHandle[1].ToString() == "0")
                                             {
+                                                desde = 0;
                                                 txBuffer = GetCommand(new byte[] { 0x00, 0x0a }, "UPDTR.DAT", new byte[] { 00, 0x72 });
                                                 returnData = TryToSend(txBuffer, soquete);
                                                 Program.Logger("Intento recuperar handler " + returnData[0].ToString() + returnData[1].ToString() + returnData[2].ToString());
@@ -1039,11 +1043,12 @@ namespace BioUpdate
                                         }
                                         //destruir lo no útil
                                         recResp = recResp.TrimEnd('\0');
-                                        // The offset of the first remaining name is the count of
-                                        // leading NULs: after the last NUL plus one. The earlier
+                                        // The offset of the first remaining name is where this
+                                        // read started plus the count of leading NULs: after the
+                                        // last NUL plus one. The earlier
                                         // TrimEnd removes only trailing NULs, so these leading
                                         // ones remain.
-                                        int recRespLenght = (recResp.LastIndexOf('\0') + 1);
+                                        int recRespLenght = desde + (recResp.LastIndexOf('\0') + 1);
                                         if (recRespLenght == -1)
                                         {
                                             recRespLenght = 0;
