@@ -1045,9 +1045,8 @@ namespace BioUpdate
                                         recResp = recResp.TrimEnd('\0');
                                         // The offset of the first remaining name is where this
                                         // read started plus the count of leading NULs: after the
-                                        // last NUL plus one. The earlier
-                                        // TrimEnd removes only trailing NULs, so these leading
-                                        // ones remain.
+                                        // last NUL plus one. The earlier TrimEnd removes only
+                                        // trailing NULs, so these leading ones remain.
                                         int recRespLenght = desde + (recResp.LastIndexOf('\0') + 1);
                                         if (recRespLenght == -1)
                                         {
